@@ -42,6 +42,7 @@ namespace SMTPCMD.Tests
         static readonly X509Certificate2 Certificate = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         static readonly string CertificateFile = Path.GetTempFileName();
         readonly CancellationTokenSource stop = new CancellationTokenSource();
+        int exitCode;
 
         static ProgramTests()
         {
@@ -72,7 +73,7 @@ namespace SMTPCMD.Tests
             return store;
         }
 
-        static string Run(params string[] args)
+        string Run(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SMTPCMD.dll"));
@@ -81,6 +82,7 @@ namespace SMTPCMD.Tests
             using var process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            exitCode = process.ExitCode;
             return output;
         }
 
@@ -177,6 +179,7 @@ namespace SMTPCMD.Tests
             string output = Run("/server:127.0.0.1", "/port:" + FreePort(), "/from:me@example.com", "/to:a@example.com");
             Assert.Contains("Failure sending mail.", output);
             Assert.DoesNotContain("Message has been sent.", output);
+            Assert.Equal(1, exitCode);
         }
     }
 }

@@ -115,6 +115,7 @@ namespace SMTPCMD
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine(ex.Message);
                     Console.ForegroundColor = ConsoleColor.Gray;
+                    Environment.ExitCode = 1;
                 }
             } else {
                 // show program help
