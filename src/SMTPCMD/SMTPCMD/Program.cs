@@ -76,7 +76,7 @@ namespace SMTPCMD
                     message.From = new System.Net.Mail.MailAddress(FromAddress);
                     if (ReplyToAddress != null) message.ReplyTo = new System.Net.Mail.MailAddress(ReplyToAddress);
 
-                    // add recipeints
+                    // add recipients
                     foreach (string address in ToAddresses) message.To.Add(new System.Net.Mail.MailAddress(address));
                     foreach (string address in CcAddresses) message.CC.Add(new System.Net.Mail.MailAddress(address));
                     foreach (string address in BccAddresses) message.Bcc.Add(new System.Net.Mail.MailAddress(address));
